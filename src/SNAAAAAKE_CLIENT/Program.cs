@@ -159,6 +159,7 @@ namespace Snake_Multiplayer_Client
         static async void Receive()
         {
             NetworkStream stream = client.GetStream();
+            string pending = "";
             while (true)
             {
                 try
@@ -169,7 +170,19 @@ namespace Snake_Multiplayer_Client
                     {
                         byte[] receivedSegment = new byte[received];
                         Array.Copy(buffer, receivedSegment, received);
-                        ParseMessage(Encoding.ASCII.GetString(receivedSegment));
+                        pending += Encoding.ASCII.GetString(receivedSegment);
+                        // a read may hold part of a map message or several of them: a map is "SMNP|map|" and 60 * 20 characters
+                        while (pending.Length > 0)
+                        {
+                            bool isMap = pending.StartsWith("SMNP|map|", StringComparison.Ordinal) || "SMNP|map|".StartsWith(pending, StringComparison.Ordinal);
+                            if (isMap && pending.Length < 1209)
+                            {
+                                break;
+                            }
+                            int length = isMap ? 1209 : pending.Length;
+                            ParseMessage(pending.Substring(0, length));
+                            pending = pending.Substring(length);
+                        }
                     }
                     else
                     {
@@ -209,7 +222,7 @@ namespace Snake_Multiplayer_Client
         static void ParseMessage(string message)
         {
             string[] split = message.Split('|');
-            if (split.Length < 2 || split[0] != "SMNP")
+            if (split.Length < 3 || split[0] != "SMNP")
             {
                 HandleProtocolBreach();
                 return;

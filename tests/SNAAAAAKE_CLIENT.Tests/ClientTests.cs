@@ -1,4 +1,5 @@
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Snake_Multiplayer_Client.Tests
@@ -33,8 +34,15 @@ namespace Snake_Multiplayer_Client.Tests
             {
                 map.Append('#').Append((y == 10 ? "  *  %%%" : "").PadRight(59));
             }
+            string row = "#  *  %%%".PadRight(60) + "#     #  @  #";
             player.Send("SMNP|map|" + map);
-            player.See("#  *  %%%".PadRight(60) + "#     #  @  #");
+            player.See(row);
+            // one map over two reads, then two maps in one read
+            player.Send("SMNP|map|" + map.ToString(0, 600));
+            Thread.Sleep(200);
+            player.Send(map.ToString(600, 600) + "SMNP|map|" + map);
+            player.See(row);
+            player.See(row);
             player.Type("wxdsa");
             Assert.Equal("SMNP|facing|0SMNP|facing|1SMNP|facing|2SMNP|facing|3", player.Read(52));
         }
@@ -60,6 +68,7 @@ namespace Snake_Multiplayer_Client.Tests
         [Theory]
         [InlineData("HELLO|map|x")]
         [InlineData("SMNP|chat|x")]
+        [InlineData("SMNP|kick")]
         public void DisconnectsOnAProtocolBreach(string message)
         {
             using Player player = new Player();
