@@ -52,20 +52,20 @@ namespace Snake_Multiplayer_Client
 
         static void ChooseCharacter()
         {
-            string itm;
+            string input;
             while (true)
             {
                 Console.Write("Wybierz teksturkę węża: ");
-                itm = Console.ReadLine();
-                if (itm.Length == 0)
+                input = Console.ReadLine();
+                if (input.Length == 0)
                 {
                     continue;
                 }
-                else if (itm.Length > 1)
+                else if (input.Length > 1)
                 {
                     Console.WriteLine("Teksturka musi być jednoznakowa.");
                 }
-                else if (itm == "*" || itm == "#" || itm == " " || itm == "|")
+                else if (input == "*" || input == "#" || input == " " || input == "|")
                 {
                     Console.WriteLine("Ten znak jest zarezerwowany.");
                 }
@@ -74,7 +74,7 @@ namespace Snake_Multiplayer_Client
                     break;
                 }
             }
-            snakeChar = itm.ToCharArray()[0];
+            snakeChar = input.ToCharArray()[0];
         }
 
         static void ChooseAddress()
