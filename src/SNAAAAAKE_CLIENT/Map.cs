@@ -13,13 +13,12 @@ namespace Snake_Multiplayer_Client
 
         public static Map FromString(string input)
         {
-            char[] chars = input.ToCharArray();
             char[,] newPoints = new char[60, 20];
             for (int i = 0; i < input.Length; i++)
             {
                 int x = i % 60;
                 int y = i / 60;
-                newPoints[x, y] = chars[i];
+                newPoints[x, y] = input[i];
             }
             return new Map(newPoints);
         }

@@ -74,7 +74,7 @@ namespace Snake_Multiplayer_Client
                     break;
                 }
             }
-            snakeChar = input.ToCharArray()[0];
+            snakeChar = input[0];
         }
 
         static void ChooseAddress()
@@ -168,9 +168,7 @@ namespace Snake_Multiplayer_Client
                     int received;
                     if ((received = await stream.ReadAsync(buffer, 0, buffer.Length)) != 0)
                     {
-                        byte[] receivedSegment = new byte[received];
-                        Array.Copy(buffer, receivedSegment, received);
-                        pending += Encoding.ASCII.GetString(receivedSegment);
+                        pending += Encoding.ASCII.GetString(buffer, 0, received);
                         // a read may hold part of a map message or several of them: a map is "SMNP|map|" and 60 * 20 characters
                         while (pending.Length > 0)
                         {
